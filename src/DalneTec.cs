@@ -7,7 +7,6 @@ namespace com.torvinex.network {
     using proto;
     using com.torvinex.raksha;
     using com.torvinex.raksha.protobuf;
-    using com.torvinex.logging;
 
         
     /// <summary>
