@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using com.torvinex.network;
 using com.torvinex.network.proto;
@@ -17,6 +18,10 @@ namespace tests {
     /// </summary>
     class Recorder : NetworkListener, INetworkLoggable {
         public int connected, disconnected;
+        /// <summary>
+        /// "close" for each OnNetworkCloseForRetry, "reconnect" for each OnNetworkConnectedAfterRetry.
+        /// </summary>
+        public List<string> events = new List<string>();
         public List<NetworkErrorType> fatalErrors = new List<NetworkErrorType>();
         public List<string> logs = new List<string>();
         public List<string> errors = new List<string>();
@@ -29,6 +34,16 @@ namespace tests {
         public int LogCount(string prefix) {
             lock(logs) { return logs.FindAll(line => line.StartsWith(prefix)).Count; }
         }
+    }
+
+    class Reply : INetworkResponseListener {
+        public INetworkCall call;
+        public NetworkResponse response;
+        public int timeout;
+
+        public void OnNetworkResponse(NetworkResponse response) { this.response = response; }
+        public int TimeoutMilliseconds { get { return timeout; } }
+        public string Text { get { return Encoding.UTF8.GetString(response.payload); } }
     }
 
     static class Frames {
@@ -62,7 +77,27 @@ namespace tests {
             });
             network.NetworkListener = recorder;
             network.OnFatalError = recorder.fatalErrors.Add;
+            network.OnNetworkCloseForRetry += time => recorder.events.Add("close");
+            network.OnNetworkConnectedAfterRetry += time => recorder.events.Add("reconnect");
             return network;
+        }
+
+        /// <summary>
+        /// Queues an echo request whose reply the returned listener keeps.
+        /// </summary>
+        public static Reply Send(INetwork network, string text, int timeoutMs = 0) {
+            var reply = new Reply { timeout = timeoutMs };
+            reply.call = network.Send(new ClientServerMessageHeader { service = "echo" }, Encoding.UTF8.GetBytes(text), reply);
+            return reply;
+        }
+
+        /// <summary>
+        /// Connects and makes one round trip, so the server knows the client.
+        /// </summary>
+        public static void ConnectAndEcho(DalneTec network) {
+            network.Connect();
+            var reply = Send(network, "first");
+            Xunit.Assert.True(RunUntil(() => reply.response != null));
         }
 
         public static int FreePort() {
