@@ -155,7 +155,8 @@ namespace com.torvinex.network {
         }
 
         private void ClearOutboundCalls() {
-            for(int i=0; i<outbound.Count; i++) {
+            // Walks backward: Cancel removes the call from outbound.
+            for(int i=outbound.Count-1; i>=0; i--) {
                 outbound[i].Cancel(NetworkCallCancelledReason.DisconnectedBeforeSent);
             }
             outbound.Clear();
