@@ -467,8 +467,8 @@ namespace com.torvinex.network {
             if (currentCall != null && currentCall.Status != NetworkCallStatus.Cancelled) {
                 currentCall.ResetStatus();
                 outbound.Insert(0, currentCall);
-                currentCall = null;
             }
+            currentCall = null;
             if(OnNetworkCloseForRetry != null) {
                 OnNetworkCloseForRetry(lastReceiveUtcTime);
             }
