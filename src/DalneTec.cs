@@ -477,7 +477,7 @@ namespace com.torvinex.network {
         private void HandleSendingTask() {
             // Sends at most one call and only when none is in flight, so replies match requests by
             // token in order.
-            if (currentCall == null && outbound.Count > 0 && connection != null && connection.state == NetworkState.Connected) {
+            if (currentCall == null && outbound.Count > 0 && connection != null && connection.State == NetworkState.Connected) {
                 currentCall = outbound[0];
                 
                 outbound.RemoveAt(0);

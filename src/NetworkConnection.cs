@@ -24,7 +24,7 @@ namespace com.torvinex.network {
         private volatile bool closed;
         private readonly ConcurrentQueue<byte[]> received = new ConcurrentQueue<byte[]>();
 
-        internal volatile NetworkState state = NetworkState.NotConnected;
+        private volatile NetworkState state = NetworkState.NotConnected;
 
         /// <summary>
         /// connectionTimeout is not kept: DalneTec's loop closes a connection that takes longer.
