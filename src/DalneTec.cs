@@ -61,7 +61,7 @@ namespace com.torvinex.network {
         /// MinValue makes the first keep-alive check see an elapsed time far above any timer.
         /// </summary>
         private DateTime lastSendUtcTime = DateTime.MinValue;
-        private DateTime lastReceiveUtcTime = DateTime.MinValue;
+        private DateTime lastReceiveLocalTime = DateTime.MinValue;
         public NetworkConfiguration Config { get; protected set; }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace com.torvinex.network {
                         } else if(sendReconnectEvent) {
 
                             if(OnNetworkConnectedAfterRetry != null) {
-                                OnNetworkConnectedAfterRetry(lastReceiveUtcTime);
+                                OnNetworkConnectedAfterRetry(lastReceiveLocalTime);
                             }
 
                             sendReconnectEvent = false;
@@ -470,7 +470,7 @@ namespace com.torvinex.network {
             }
             currentCall = null;
             if(OnNetworkCloseForRetry != null) {
-                OnNetworkCloseForRetry(lastReceiveUtcTime);
+                OnNetworkCloseForRetry(lastReceiveLocalTime);
             }
         }
 
@@ -587,7 +587,7 @@ namespace com.torvinex.network {
                         default: { /* Other messages need to be handled in the inbound queue */
                             // Local time, unlike the UTC timestamps elsewhere; passed to the retry
                             // events as the last receive time.
-                            lastReceiveUtcTime = DateTime.Now;
+                            lastReceiveLocalTime = DateTime.Now;
 
                             var message = new InboundMessage(networkResponse);
 
