@@ -213,10 +213,8 @@ namespace com.torvinex.network {
 
         public int NumberOfRequestsInQueue {
             get {
-                int count = outbound.Count;
                 // The in-flight call counts as queued until its reply is matched.
-                count += currentCall != null ? 1 : 0;
-                return count;
+                return outbound.Count + (currentCall != null ? 1 : 0);
             }
         }
 
@@ -638,7 +636,7 @@ namespace com.torvinex.network {
                             // Without a logger, LogError throws, so an unhandled push propagates
                             // out of this loop.
                             LogError("Could not find message with token id: "
-                                + response.Message.header.tokenid
+                                + message.header.tokenid
                                 + ". No server push message handlers registered to service: " + serviceName);
                         }
                     }

@@ -49,9 +49,8 @@ namespace com.torvinex.network {
             // A listener timeout of zero or less falls back to the default; with no listener the
             // default is used.
             var customMillis = responseListener != null ? responseListener.TimeoutMilliseconds : defaultTimeOutMs;
-            var timeNow = DateTime.UtcNow;
             // Expiry is in UTC, matched by the UTC comparison in the connection loop.
-            ExpiryTime = timeNow.AddMilliseconds(customMillis > 0 ? customMillis : defaultTimeOutMs);
+            ExpiryTime = DateTime.UtcNow.AddMilliseconds(customMillis > 0 ? customMillis : defaultTimeOutMs);
             
             var config = network.Config;
 
@@ -93,11 +92,10 @@ namespace com.torvinex.network {
 
                 string serviceName = responseListener != null ? responseListener.GetType().Name : "unknown";
 
-                var timeNow = DateTime.UtcNow;
                 sb.Length = 0;
                 sb.Append(serviceName);
                 sb.Append('-').Append(uid);
-                sb.Append('-').Append(timeNow.Ticks);
+                sb.Append('-').Append(DateTime.UtcNow.Ticks);
                 header.tokenid = sb.ToString ();
             }
         }
