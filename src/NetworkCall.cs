@@ -83,13 +83,13 @@ namespace com.torvinex.network {
         }
 
         private void EnsureTokenName() {
+            // The builder is per thread: each thread that makes a token or log string needs its own.
+            if (sb == null) {
+                sb = new StringBuilder();
+            }
             // Generated once and kept, so a resent call keeps the same token and its reply still
             // matches.
             if(string.IsNullOrEmpty(header.tokenid)) {
-                if (sb == null) {
-                    sb = new StringBuilder();
-                }
-
                 string serviceName = responseListener != null ? responseListener.GetType().Name : "unknown";
 
                 sb.Length = 0;

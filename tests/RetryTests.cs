@@ -44,6 +44,18 @@ namespace tests {
         }
 
         [Fact]
+        public async Task CallResentWhenFramesRunOnAnotherThreadIsAnswered() {
+            Frames.ConnectAndEcho(network);
+            server.Command("wait");
+            var reply = Frames.Send(network, "a", 200);
+            Assert.True(Frames.RunUntil(() => recorder.LogCount("--- GatewayStatus.GW_WAIT_AND_RETRY") > 0));
+
+            // The call's token was made on this thread; the resend logs it on the new one.
+            Assert.True(await Task.Run(() => Frames.RunUntil(() => reply.response != null)));
+            Assert.Equal("a", reply.Text);
+        }
+
+        [Fact]
         public void LostConnectionReconnectsAndDropsCancelledInFlightCall() {
             Frames.ConnectAndEcho(network);
             server.Command("wait");
