@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using com.torvinex.network;
 using GameServer;
@@ -44,14 +45,18 @@ namespace tests {
         }
 
         [Fact]
-        public async Task CallResentWhenFramesRunOnAnotherThreadIsAnswered() {
+        public void CallResentWhenFramesRunOnAnotherThreadIsAnswered() {
             Frames.ConnectAndEcho(network);
             server.Command("wait");
             var reply = Frames.Send(network, "a", 200);
             Assert.True(Frames.RunUntil(() => recorder.LogCount("--- GatewayStatus.GW_WAIT_AND_RETRY") > 0));
 
-            // The call's token was made on this thread; the resend logs it on the new one.
-            Assert.True(await Task.Run(() => Frames.RunUntil(() => reply.response != null)));
+            // The call's token was made on this thread; the resend logs it on a new one.
+            bool answered = false;
+            var frames = new Thread(() => answered = Frames.RunUntil(() => reply.response != null));
+            frames.Start();
+            frames.Join();
+            Assert.True(answered);
             Assert.Equal("a", reply.Text);
         }
 
