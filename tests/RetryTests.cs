@@ -30,6 +30,18 @@ namespace tests {
 
         int SilentPort { get { return ((IPEndPoint)silent.LocalEndpoint).Port; } }
 
+        /// <summary>
+        /// Connects and sends a call that the server answers with GW_WAIT_AND_RETRY, so it stays
+        /// in flight until its 200 ms timeout.
+        /// </summary>
+        Reply SendAnsweredWithWait(string text) {
+            Frames.ConnectAndEcho(network);
+            server.Command("wait");
+            var reply = Frames.Send(network, text, 200);
+            Assert.True(Frames.RunUntil(() => recorder.LogCount("--- GatewayStatus.GW_WAIT_AND_RETRY") > 0));
+            return reply;
+        }
+
         [Fact]
         public void WaitAndRetryReplyResendsInFlightCallFirstAfterItsTimeout() {
             Frames.ConnectAndEcho(network);
@@ -46,10 +58,7 @@ namespace tests {
 
         [Fact]
         public void CallResentWhenFramesRunOnAnotherThreadIsAnswered() {
-            Frames.ConnectAndEcho(network);
-            server.Command("wait");
-            var reply = Frames.Send(network, "a", 200);
-            Assert.True(Frames.RunUntil(() => recorder.LogCount("--- GatewayStatus.GW_WAIT_AND_RETRY") > 0));
+            var reply = SendAnsweredWithWait("a");
 
             // The call's token was made on this thread; the resend logs it on a new one.
             bool answered = false;
@@ -62,10 +71,7 @@ namespace tests {
 
         [Fact]
         public void LostConnectionReconnectsAndDropsCancelledInFlightCall() {
-            Frames.ConnectAndEcho(network);
-            server.Command("wait");
-            var cancelled = Frames.Send(network, "a", 200);
-            Assert.True(Frames.RunUntil(() => recorder.LogCount("--- GatewayStatus.GW_WAIT_AND_RETRY") > 0));
+            var cancelled = SendAnsweredWithWait("a");
             cancelled.call.Cancel();
             server.Command("drop");
             var next = Frames.Send(network, "b");
